@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Threading.Tasks;
+using Windows.Foundation;
 using Windows.Storage;
 using Windows.UI.Popups;
 using Windows.Storage.Streams;
@@ -143,7 +146,7 @@ namespace ChizroidM
                 var kml = kf.Root as SharpKml.Dom.Kml;
                 if (kml != null)
                 {
-                    parseKml(kml, waypointList, gcList, kmzBaseDir, opList);
+                    await parseKml(kml, waypointList, gcList, kmzBaseDir, opList);
                 }
                 // For a KMZ, file now refers to the extracted .kml inside the attach folder, so
                 // that file is deleted rather than tmpfile.
@@ -223,7 +226,7 @@ namespace ChizroidM
             ThreadPool.RunAsync(workItemDelegate);
         }
 
-        private static async void parseKml(SharpKml.Dom.Kml kml, List<Waypoint> waypointList, List<GpxContents> gcList, StorageFolder kmzBaseDir, List<OverlayParams> opList)
+        private static async Task parseKml(SharpKml.Dom.Kml kml, List<Waypoint> waypointList, List<GpxContents> gcList, StorageFolder kmzBaseDir, List<OverlayParams> opList)
         {
             // Each placemark can give several points, lines and tracks, and all of them are
             // collected into the shared lists.
