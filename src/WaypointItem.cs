@@ -21,6 +21,14 @@ namespace ChizroidM
         public int order { get; set; }      // 0は ヘッダ==trackName
         public bool isTrackHeader { get { return order == 0; } }
 
+        /// <summary>
+        /// Only text with "<", ">" and a closing form ("</" or "/>") is treated as HTML.
+        /// </summary>
+        public static bool isHtml(string desc)
+        {
+            return desc.Contains("<") && (desc.Contains("</") || desc.Contains("/>")) && desc.Contains(">");
+        }
+
         public static async Task<WaypointItem> parseTsvText(string text, Dictionary<int, string> trackNameCache)
         {
             var array = text.Split('\t');
@@ -62,9 +70,9 @@ namespace ChizroidM
                 // 説明部: HTMLタグを含んでいた場合は修正する
                 string image = null;
                 var descText = desc;
-                // Only text with "<", ">" and a closing form ("</" or "/>") is treated as HTML;
-                // otherwise descText is the raw desc and image stays null.
-                if (desc.Contains("<") && (desc.Contains("</") || desc.Contains("/>")) && desc.Contains(">"))
+                // Only HTML text is converted; otherwise descText is the raw desc and image stays
+                // null.
+                if (isHtml(desc))
                 {
                     descText = GpxLoader.htmlToPlainText(desc);
 

@@ -35,7 +35,7 @@ namespace ChizroidM
             m_height = height;
             Button close = new Button() { Content = new SymbolIcon(Symbol.Cancel), HorizontalAlignment = HorizontalAlignment.Right };
             // A desc holding HTML, as KML descriptions often do, is shown as text.
-            string descText = (desc.Contains("<") && desc.Contains(">")) ? GpxLoader.htmlToPlainText(desc) : desc;
+            string descText = WaypointItem.isHtml(desc) ? GpxLoader.htmlToPlainText(desc) : desc;
             TextBlock text = new TextBlock()
             {
                 Text = name + "\n" + time + "\n" + descText,
