@@ -251,13 +251,14 @@ namespace ChizroidM
             }
 
             // An overlay is kept only when its image, named by the href relative to kmzBaseDir,
-            // exists as a file there.
+            // exists as a file there. A plain .kml has no kmzBaseDir, so its overlays are skipped.
+            // The href's "/" becomes the "\" of the app's storage paths.
             foreach (var overlay in kml.Flatten().OfType<SharpKml.Dom.GroundOverlay>())
             {
                 string href = overlay.Icon.Href.ToString();
 
                 log(overlay.Name + ":" + href);
-                IStorageItem iitem = await kmzBaseDir.TryGetItemAsync(href);
+                IStorageItem iitem = (kmzBaseDir == null) ? null : await kmzBaseDir.TryGetItemAsync(href.Replace('/', '\\'));
                 StorageFile file = iitem as StorageFile;
                 if (file != null)
                 {

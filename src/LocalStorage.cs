@@ -123,18 +123,14 @@ namespace ChizroidM
             {
                 String baseDirPath = App.localFolder.Path;
                 // Length of the local folder path plus its trailing backslash, used to turn
-                // absolute folder paths into paths relative to the local folder.
+                // absolute paths into paths relative to the local folder.
                 int removeLength = (baseDirPath + @"\").Length;
                 for (int i = 0; i < overlayList.Count; i++)
                 {
                     KmlLoader.OverlayParams op = overlayList[i];
-                    //まずフォルダがあるか確認
-                    StorageFolder sf = await createKmzAttachFileFolderIfNeed(fileNo);
-                    String fullPath = sf.Path;
-                    // Gives a relative path such as f3\kmz_attach, so the image path stays valid
-                    // if the absolute local folder path differs.
-                    String forSavePath = fullPath.Substring(removeLength);
-                    op.relativeImageFilePath = forSavePath + @"\" + op.imageFile.Name;
+                    // Gives the image's own relative path, such as f3\kmz_attach\files\old.png, so
+                    // the image path stays valid if the absolute local folder path differs.
+                    op.relativeImageFilePath = op.imageFile.Path.Substring(removeLength);
 
                     // One overlay per line, separated by "\n".
                     overlayTsv += op.toTsvString() + "\n";

@@ -839,9 +839,12 @@ namespace ChizroidM
                         String rrid = CyberJpImageLoader.createDiskCacheFileKey(tx, ty, level, mapType);
                         this.surface.removeBitmapCache(rrid);
                         StorageFile file = await this.imageLoader.getDiskCacheFileAsync(tx, ty, level, mapType);
-                        await file.DeleteAsync();
-                        log(" deleted:" + file.Path);
-                        resetCount++;
+                        if (file != null)
+                        {
+                            await file.DeleteAsync();
+                            log(" deleted:" + file.Path);
+                            resetCount++;
+                        }
                         x256 += tileSize;
                     }
                     y256 += tileSize;

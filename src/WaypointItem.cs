@@ -84,12 +84,16 @@ namespace ChizroidM
                     {
                         var ph = matches[0].Groups[1].Value;
 
+                        // A file with no kmz_attach folder (a plain .kml, a .gpx) gives no image.
                         var folder = await LocalStorage.getKmzAttachFileFolder(fileNo);
-                        var path = folder.Path + "\\" + ph;
+                        if (folder != null)
+                        {
+                            var path = folder.Path + "\\" + ph;
 
-                        // 文書フォルダ以下への path を、app-data への形式に変換
-                        var uri = path.Replace(App.localFolder.Path, "ms-appdata:///local").Replace("\\", "/");
-                        image = uri;
+                            // 文書フォルダ以下への path を、app-data への形式に変換
+                            var uri = path.Replace(App.localFolder.Path, "ms-appdata:///local").Replace("\\", "/");
+                            image = uri;
+                        }
                     }
                 }
 
