@@ -218,7 +218,7 @@ namespace ChizroidM
 						 Windows.Web.Http.Headers.HttpRequestHeaderCollection headers = client.DefaultRequestHeaders;
 						 headers.UserAgent.ParseAdd(USER_AGENT);
 						 Windows.Web.Http.HttpResponseMessage response = new Windows.Web.Http.HttpResponseMessage();
-						 string url = createImageUrl(v8x, v8y, level, 0);
+						 string url = createImageUrl(v8x, v8y, level, mapType);
 						 log(url);
 						 try {
 							 Windows.Storage.Streams.IBuffer buff;
@@ -338,7 +338,7 @@ namespace ChizroidM
             Windows.Web.Http.Headers.HttpRequestHeaderCollection headers = client.DefaultRequestHeaders;
             headers.UserAgent.ParseAdd(USER_AGENT);
             Windows.Web.Http.HttpResponseMessage response = new Windows.Web.Http.HttpResponseMessage();
-            string url = "http://cyberjapandata2.gsi.go.jp/general/dem/scripts/getelevation.php?lon=" + lon + "&lat=" + lat;
+            string url = "http://cyberjapandata2.gsi.go.jp/general/dem/scripts/getelevation.php?lon=" + lon.ToString(System.Globalization.CultureInfo.InvariantCulture) + "&lat=" + lat.ToString(System.Globalization.CultureInfo.InvariantCulture);
             log(url);
             try
             {
@@ -349,19 +349,17 @@ namespace ChizroidM
                 string str = await response.Content.ReadAsStringAsync();
                 string tar = str;
                 log(tar);
-                // Takes the first run of digits, dots or backslashes after "elevation". A
-                // non-numeric value such as an error marker in the response makes the match fail
-                // and reports false.
-                var re = new System.Text.RegularExpressions.Regex(@"elevation.+?([0-9\\\.]+)");
+                // Takes the first run of digits, dots or backslashes after "elevation", with the
+                // minus sign of a place below sea level. A non-numeric value such as an error
+                // marker in the response makes the match fail and reports false.
+                var re = new System.Text.RegularExpressions.Regex(@"elevation.+?(-?[0-9\\\.]+)");
                 var m = re.Match(tar);
                 if (m.Success)
                 {
                     string s = m.Groups[1].Value;
                     log(s);
-                    // double.Parse uses the current culture, so a decimal point can misparse under
-                    // comma-decimal cultures; the resulting exception is caught below and reported
-                    // as failure.
-                    double alt = double.Parse(s);
+                    // The service writes a decimal point whatever the device's culture.
+                    double alt = double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                     callback(true, alt);
                 }
                 else

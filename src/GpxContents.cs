@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 
 namespace ChizroidM
@@ -74,8 +75,8 @@ internal class TrkPoint {
 
 	public string toXmlString() {
 		// The XML is built by concatenation without escaping, and the numbers are formatted with
-		// the current culture.
-		return "<trkpt lat=\"" + (this.ye6 / 1000000.0) + "\" lon=\"" + (this.xe6 / 1000000.0)
+		// a decimal point whatever the current culture.
+		return "<trkpt lat=\"" + (this.ye6 / 1000000.0).ToString(CultureInfo.InvariantCulture) + "\" lon=\"" + (this.xe6 / 1000000.0).ToString(CultureInfo.InvariantCulture)
 			+ "\">\n<time>" + this.time + "</time>\n<ele>" + this.ele + "</ele>\n</trkpt>";
 	}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Windows.Storage.Pickers;
@@ -65,7 +66,14 @@ class GpxLoader {
         ThreadPool.RunAsync(async (IAsyncAction workItem) => {
             log("GPX load thread start");
             // reading is slow so use thread
-            string gpxContents = await FileIO.ReadTextAsync(selectedFile);
+            string gpxContents = "";
+            try {
+                gpxContents = await FileIO.ReadTextAsync(selectedFile);
+            } catch (Exception ex) {
+                // A file that can't be read as text, e.g. in an encoding the reader rejects, goes
+                // on as empty text and so ends at the failure dialog below.
+                log(ex.ToString());
+            }
             // Routes are rewritten as track segments before parsing, so a file with only <rte>
             // elements still yields tracks. This must run before the segment count is taken,
             // because each route becomes its own <trkseg>.
@@ -147,9 +155,8 @@ class GpxLoader {
                 Waypoint wp = new Waypoint();
 
                 int gtPos = r.IndexOf(">", pos);
-                // When gtPos <= pos, p is not advanced, so the outer loop would search from the
-                // same place again. IndexOf of ">" after a match of "<wpt " returns a larger index
-                // whenever a ">" exists.
+                // IndexOf of ">" after a match of "<wpt " returns a larger index whenever a ">"
+                // exists; a start tag cut off before its ">" throws, as an unclosed wpt does.
                 if (gtPos > pos) {
                     int wptEndPos = r.IndexOf("</wpt>", gtPos + ">".Length);
                     if (wptEndPos < 0) {
@@ -180,9 +187,9 @@ class GpxLoader {
                     if (wLat != null && wLon != null) {
                         try {
                             // Degrees are scaled to integer micro-degrees; the cast truncates
-                            // toward zero. double.Parse uses the current culture.
-                            wp.ye6 = (int)(double.Parse(wLat) * 1e6);
-                            wp.xe6 = (int)(double.Parse(wLon) * 1e6);
+                            // toward zero. GPX numbers have a decimal point whatever the culture.
+                            wp.ye6 = (int)(double.Parse(wLat, CultureInfo.InvariantCulture) * 1e6);
+                            wp.xe6 = (int)(double.Parse(wLon, CultureInfo.InvariantCulture) * 1e6);
                         }
                         catch (Exception ex) {
                             throw new GpxFileException("lat=" + wLat + ",lon=" + wLon, ex);
@@ -235,7 +242,7 @@ class GpxLoader {
                             string ept = wptAttr.substringJ(pos + "<ele>".Length, gtPos).Trim();
                             try {
                                 // Elevation is truncated to whole units, e.g. 123.9 becomes 123.
-                                wp.ele = (int)(double.Parse(ept));
+                                wp.ele = (int)(double.Parse(ept, CultureInfo.InvariantCulture));
                             }
                             catch (Exception ex) {
                                 throw new GpxFileException("ele=" + ept, ex);
@@ -245,6 +252,9 @@ class GpxLoader {
 
                     p = wptEndPos + "</wpt>".Length;
                     tlist.Add(wp);
+                }
+                else {
+                    throw new GpxFileException("wpt not closed");
                 }
 
             }
@@ -317,8 +327,8 @@ class GpxLoader {
                     }
                     if (tLat != null && tLon != null) {
                         try {
-                            p2.ye6 = (int)(double.Parse(tLat) * 1e6);
-                            p2.xe6 = (int)(double.Parse(tLon) * 1e6);
+                            p2.ye6 = (int)(double.Parse(tLat, CultureInfo.InvariantCulture) * 1e6);
+                            p2.xe6 = (int)(double.Parse(tLon, CultureInfo.InvariantCulture) * 1e6);
                         }
                         catch (Exception ex) {
                             throw new GpxFileException("lat=" + tLat + ",lon=" + tLon, ex);
@@ -346,7 +356,7 @@ class GpxLoader {
                         if (gtPos > pos) {
                             string ept = trkptAttr.substringJ(pos + "<ele>".Length, gtPos).Trim();
                             try {
-                                p2.ele = (int)(double.Parse(ept));
+                                p2.ele = (int)(double.Parse(ept, CultureInfo.InvariantCulture));
                             }
                             catch (Exception ex) {
                                 throw new GpxFileException("ele=" + ept, ex);
@@ -356,6 +366,8 @@ class GpxLoader {
 
                     p = trkptEndPos + "</trkpt>".Length;
                     plist.Add(p2);
+                } else {
+                    throw new GpxFileException("trkpt not closed");
                 }
             } else {
                 bFinish = true;
@@ -537,9 +549,9 @@ class GpxLoader {
      */
     public static string htmlToPlainText(string str) {
         // Head and script blocks are removed before the generic tag strip so that their contents
-        // do not survive as text. ".+?" does not cross line breaks without Singleline.
-        str = Regex.Replace(str, "<head.+?<\\/head.*?>", "");
-        str = Regex.Replace(str, "<script.+?<\\/script.*?>", "");
+        // do not survive as text. Singleline lets ".+?" cross the line breaks inside them.
+        str = Regex.Replace(str, "<head.+?<\\/head.*?>", "", RegexOptions.Singleline);
+        str = Regex.Replace(str, "<script.+?<\\/script.*?>", "", RegexOptions.Singleline);
         str = Regex.Replace(str, "<p[^>]*>", "\n");
         str = Regex.Replace(str, "<br[^>]*>", "\n");
         str = Regex.Replace(str, "<[^>]+>", "");

@@ -138,12 +138,22 @@ namespace ChizroidM
                 byte[] data = new byte[(uint)buffer.Length];
                 buffer.CopyTo(data);
                 MemoryStream stream = new MemoryStream(data);
-                KmlFile kf = KmlFile.Load(stream);
+                KmlFile kf = null;
+                try
+                {
+                    kf = KmlFile.Load(stream);
+                }
+                catch (Exception ex)
+                {
+                    // A file that isn't well-formed, e.g. cut off, gives nothing to show and so
+                    // ends at the failure dialog below.
+                    log(ex.ToString());
+                }
                 List<Waypoint> waypointList = new List<Waypoint>();
                 List<GpxContents> gcList = new List<GpxContents>();
                 List<OverlayParams> opList = new List<OverlayParams>();
 
-                var kml = kf.Root as SharpKml.Dom.Kml;
+                var kml = (kf == null) ? null : kf.Root as SharpKml.Dom.Kml;
                 if (kml != null)
                 {
                     await parseKml(kml, waypointList, gcList, kmzBaseDir, opList);
@@ -315,7 +325,7 @@ namespace ChizroidM
             {
                 xe6 = (int)(pp.Longitude * 1e6),
                 ye6 = (int)(pp.Latitude * 1e6),
-                ele = (int)((pp.Altitude ?? 0.0) * 1e6)
+                ele = (int)(pp.Altitude ?? 0.0)
             }).ToArray();
             gc.points = points;
             if (points.Length > 0)
@@ -353,7 +363,7 @@ namespace ChizroidM
             {
                 xe6 = (int)(v.Longitude * 1e6),
                 ye6 = (int)(v.Latitude * 1e6),
-                ele = (int)((v.Altitude ?? 0.0) * 1e6),
+                ele = (int)(v.Altitude ?? 0.0),
                 time = wlist[index]
             }).ToArray();
             gc.points = points;

@@ -1208,7 +1208,7 @@ namespace ChizroidM
                 top = mr.Top + e.Delta.Translation.Y;
                 // The first drag converts a right-aligned margin into a left offset within the map
                 // column, so later deltas can add to Margin.Left.
-                left = this.GridRoot.ColumnDefinitions[0].ActualWidth - mr.Right + e.Delta.Translation.X;
+                left = this.GridRoot.ColumnDefinitions[0].ActualWidth - mr.Right - fe.ActualWidth + e.Delta.Translation.X;
                 fe.HorizontalAlignment = HorizontalAlignment.Left;
             }
             else

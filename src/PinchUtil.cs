@@ -31,7 +31,6 @@ namespace ChizroidM {
             PointerPoint p = e.GetCurrentPoint((UIElement)sender);
             uint pid = p.PointerId;
             log("pressed:" + pid);
-            int c = activePid.Count;
             // activePid keeps press order; with more than two fingers the oldest is dropped so
             // only the two newest count.
             activePid.AddLast(pid);
@@ -47,9 +46,9 @@ namespace ChizroidM {
             catch (ArgumentException) {
                 pointMap[pid] = p;
             }
-            // Fires only on the step from fewer than two to two fingers, so a third finger does
-            // not restart the start angle.
-            if (c < 2 && activePid.Count == 2) {
+            // Fires whenever a press leaves two fingers, so a third finger that replaces the
+            // oldest restarts the start angle for the new pair.
+            if (activePid.Count == 2) {
                 startPinch(sender, e);
             }
         }
@@ -60,9 +59,9 @@ namespace ChizroidM {
             int c = activePid.Count;
             activePid.Remove(pid);
             pointMap.Remove(pid);
-            // Reports the end of a pinch only when exactly two fingers were down before this
-            // release.
-            if (c == 2) {
+            // Reports the end of a pinch only when one of the two fingers of the pair is lifted,
+            // not a third finger that was already dropped.
+            if (c == 2 && activePid.Count == 1) {
                 finish();
                 return true;
             }
@@ -78,9 +77,15 @@ namespace ChizroidM {
                 pinchAngleRad = calcPinchAngle(sender, e);
                 // Returns only the change since the last move, so callers add it up; a step from
                 // 0.1 to 0.3 rad gives about 11.5 degrees.
-                double deg = (double)(DEGREE_PER_RAD * (pinchAngleRad - pinchStartAngleRad));
-                // Atan2 jumps between π and -π, so crossing that line once yields a step near ±360
-                // degrees.
+                double step = pinchAngleRad - pinchStartAngleRad;
+                // Atan2 jumps between π and -π; a step across that line is taken the short way.
+                if (step > Math.PI) {
+                    step -= 2 * Math.PI;
+                }
+                else if (step < -Math.PI) {
+                    step += 2 * Math.PI;
+                }
+                double deg = (double)(DEGREE_PER_RAD * step);
                 pinchStartAngleRad = pinchAngleRad;
                 return deg;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -87,6 +88,31 @@ namespace ChizroidM.Tests
             Assert.Throws<GpxFileException>(() => tracks("<gpx creator=\"test\"><trk><trkseg><trkpt lat=\"35\" lon=\"139\"><ele>1</ele></trkseg></trk></gpx>"));
             Assert.Throws<GpxFileException>(() => tracks("<gpx creator=\"test\"><trk><trkseg>" + trkpt("north", "139", "") + "</trkseg></trk></gpx>"));
             Assert.Throws<GpxFileException>(() => waypoints("<gpx creator=\"test\"><wpt lat=\"35\" lon=\"139\"><name>open</name></gpx>"));
+            // Files cut off inside a start tag.
+            Assert.Throws<GpxFileException>(() => tracks("<gpx creator=\"test\"><trk><trkseg><trkpt lat=\"35\""));
+            Assert.Throws<GpxFileException>(() => waypoints("<gpx creator=\"test\"><wpt lat=\"35\""));
+        }
+
+        [Fact]
+        public void NumbersKeepTheirDecimalPointUnderACommaCulture()
+        {
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                TrkPoint first = tracks(TWO_SEGMENTS)[0].points[0];
+                Assert.Equal(new[] { 139250000, 35500000, 12 }, new[] { first.xe6, first.ye6, first.ele });
+                Waypoint wp = waypoints("<gpx creator=\"test\"><wpt lat=\"35.1\" lon=\"139.2\"><ele>123.9</ele></wpt></gpx>").Single();
+                Assert.Equal(new[] { 139200000, 35100000, 123 }, new[] { wp.xe6, wp.ye6, wp.ele });
+                Assert.StartsWith("<trkpt lat=\"35.5\" lon=\"139.25\">", first.toXmlString());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
         }
 
         [Fact]

@@ -61,6 +61,9 @@ namespace ChizroidM.Tests
             Assert.Equal(new[] { "Route", "Log" }, tracks.Select(t => t.name));
             Assert.Equal(new[] { 139000000, 139100000 }, tracks[0].points.Select(p => p.xe6));
             Assert.Equal(new[] { 35000000, 35100000 }, tracks[0].points.Select(p => p.ye6));
+            // Altitudes in whole metres, as GPX elevations.
+            Assert.Equal(new[] { 0, 10 }, tracks[0].points.Select(p => p.ele));
+            Assert.Equal(new[] { 5, 6 }, tracks[1].points.Select(p => p.ele));
             Assert.Equal(new[] { "2015-01-01T00:00:00Z", "2015-01-01T00:01:00Z" }, tracks[1].points.Select(p => p.time));
             Assert.Equal(new[] { 35000000, 35100000 }, tracks[1].points.Select(p => p.ye6));
         }
