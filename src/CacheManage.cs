@@ -43,8 +43,8 @@ namespace ChizroidM
                 int limitNum = CustomSettings.getCacheLimit();
                 var allFiles = new List<StorageFile>();
 
-                var rrr = await App.localFolder.GetFoldersAsync();
-                foreach (var item in rrr)
+                var folders = await App.localFolder.GetFoldersAsync();
+                foreach (var item in folders)
                 {
                     if (item.Name.StartsWith("C"))
                     {
@@ -106,8 +106,8 @@ namespace ChizroidM
         {
             int count = 0;
 
-            var rrr = await App.localFolder.GetFoldersAsync();
-            foreach (var item in rrr)
+            var folders = await App.localFolder.GetFoldersAsync();
+            foreach (var item in folders)
             {
                 if (item.Name.StartsWith("C"))
                 {

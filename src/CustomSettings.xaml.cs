@@ -41,21 +41,21 @@ namespace ChizroidM
 
         private void TxtCacheLimit_LostFocus(object sender, RoutedEventArgs e)
         {
-            var ss = ApplicationData.Current.LocalSettings;
+            var localSettings = ApplicationData.Current.LocalSettings;
 
-            string vvv = TxtCacheLimit.Text;
-            log("v=" + vvv);
+            string limitText = TxtCacheLimit.Text;
+            log("v=" + limitText);
             // Full-width digits are changed first, because int.TryParse here does not accept them.
-            vvv = convNumZenToHan(vvv);
+            limitText = convNumZenToHan(limitText);
 
             int requestSize = 0;
             // Text that does not parse is not saved, and the previous limit is kept. Zero and
             // negative numbers parse and are saved.
-            if (int.TryParse(vvv, out requestSize) == true)
+            if (int.TryParse(limitText, out requestSize))
             {
                 // Saved as the cleaned string, not as the parsed number, so getCacheLimit parses
                 // it again when read.
-                ss.Values[PKEY_CACHE_LIMIT] = vvv;
+                localSettings.Values[PKEY_CACHE_LIMIT] = limitText;
             }
 
             //コントロールはバインデイングせず、LostFocus時に保存
@@ -63,15 +63,15 @@ namespace ChizroidM
 
         private void ToggleShowGpsButton_LostFocus(object sender, RoutedEventArgs e)
         {
-            var ss = ApplicationData.Current.LocalSettings;
+            var localSettings = ApplicationData.Current.LocalSettings;
             // Stored as "1"/"0"; the getters treat any other value as false.
-            ss.Values[PKEY_SHOW_GPSBUTTON] = this.ToggleShowGpsButton.IsOn ? "1" : "0";
+            localSettings.Values[PKEY_SHOW_GPSBUTTON] = this.ToggleShowGpsButton.IsOn ? "1" : "0";
         }
 
         private void ToggleRotateMap_LostFocus(object sender, RoutedEventArgs e)
         {
-            var ss = ApplicationData.Current.LocalSettings;
-            ss.Values[PKEY_ROTATE_MAP_ENABLE] = this.ToggleRotateMap.IsOn ? "1" : "0";
+            var localSettings = ApplicationData.Current.LocalSettings;
+            localSettings.Values[PKEY_ROTATE_MAP_ENABLE] = this.ToggleRotateMap.IsOn ? "1" : "0";
         }
 
         /// <summary>
@@ -83,7 +83,6 @@ namespace ChizroidM
             // The count runs on the thread pool; the text is written back through the dispatcher
             // because the TextBlock can only be changed on the UI thread.
             TxtCacheUsage.Text = "計算中...";
-            var ss = ApplicationData.Current.LocalSettings;
 
             ThreadPool.RunAsync(async (workItem) =>
             {
@@ -94,7 +93,7 @@ namespace ChizroidM
                     int count = await CacheManage.countCacheFiles();
                     // Example: 2500 files with a limit of 10000 gives 25 (shown as "25%"). A limit
                     // of 0 gives infinity or NaN in float, not an exception.
-                    float percent = (float)count / (float)CustomSettings.getCacheLimit() * 100;
+                    float percent = (float)count / CustomSettings.getCacheLimit() * 100;
                     log("usage=" + percent);
                     usageMes = percent.ToString("F0") + "%";
                 }
@@ -139,31 +138,31 @@ namespace ChizroidM
         /// </summary>
         public static int getCacheLimit()
         {
-            int CacheLimitNum = 10000;
+            int cacheLimitNum = 10000;
 
-            var ss = ApplicationData.Current.LocalSettings;
+            var localSettings = ApplicationData.Current.LocalSettings;
             try
             {
-                if (ss.Values.ContainsKey(PKEY_CACHE_LIMIT))
+                if (localSettings.Values.ContainsKey(PKEY_CACHE_LIMIT))
                 {
-                    CacheLimitNum = int.Parse(ss.Values[PKEY_CACHE_LIMIT].ToString());
+                    cacheLimitNum = int.Parse(localSettings.Values[PKEY_CACHE_LIMIT].ToString());
                 }
             }
             catch (Exception)
             {
             }
 
-            return CacheLimitNum;
+            return cacheLimitNum;
         }
 
         public static bool getShowGpsButton()
         {
             // GPS button defaults to shown until the user saves a value.
             bool showGpsButton = true;
-            var ss = ApplicationData.Current.LocalSettings;
-            if (ss.Values.ContainsKey(PKEY_SHOW_GPSBUTTON))
+            var localSettings = ApplicationData.Current.LocalSettings;
+            if (localSettings.Values.ContainsKey(PKEY_SHOW_GPSBUTTON))
             {
-                showGpsButton = ss.Values[PKEY_SHOW_GPSBUTTON].ToString() == "1";
+                showGpsButton = localSettings.Values[PKEY_SHOW_GPSBUTTON].ToString() == "1";
             }
             return showGpsButton;
         }
@@ -172,10 +171,10 @@ namespace ChizroidM
         {
             // Map rotation defaults to on until the user saves a value.
             bool mapRotateEnabled = true;
-            var ss = ApplicationData.Current.LocalSettings;
-            if (ss.Values.ContainsKey(PKEY_ROTATE_MAP_ENABLE))
+            var localSettings = ApplicationData.Current.LocalSettings;
+            if (localSettings.Values.ContainsKey(PKEY_ROTATE_MAP_ENABLE))
             {
-                mapRotateEnabled = ss.Values[PKEY_ROTATE_MAP_ENABLE].ToString() == "1";
+                mapRotateEnabled = localSettings.Values[PKEY_ROTATE_MAP_ENABLE].ToString() == "1";
             }
             return mapRotateEnabled;
         }
