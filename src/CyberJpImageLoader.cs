@@ -53,9 +53,9 @@ namespace ChizroidM
         {
         }
 
-        public CyberJpImageLoader(int cavasWidth, int canvasHeight, int redrawNotifySize, ImageLoadedCallback callback)
+        public CyberJpImageLoader(int canvasWidth, int canvasHeight, int redrawNotifySize, ImageLoadedCallback callback)
         {
-            this.m_cvWidth = cavasWidth;
+            this.m_cvWidth = canvasWidth;
             this.m_cvHeight = canvasHeight;
             this.m_redrawNotifySize = redrawNotifySize;
             this.m_callback = callback;
@@ -174,8 +174,8 @@ namespace ChizroidM
 						 if (wait)
 							 await System.Threading.Tasks.Task.Delay(1000);
 						 wait = false;
-						 bool taken = false; ;
-						 string v8int;
+						 bool taken = false;
+						 string jobKey;
 						 try {
 							 System.Threading.Monitor.Enter(((System.Collections.ICollection)m_jobs).SyncRoot, ref taken);
 							 if (m_jobs.Count == 0) {
@@ -188,14 +188,14 @@ namespace ChizroidM
 							 // is fetched first, while putRawDisplayRequest drops from the head
 							 // when the queue overflows; together this keeps the newest visible
 							 // tiles and discards stale ones.
-							 v8int = m_jobs.Last();
+							 jobKey = m_jobs.Last();
 							 m_jobs.RemoveLast();
 						 } finally {
 							 if (taken)
 								 System.Threading.Monitor.Exit(((System.Collections.ICollection)m_jobs).SyncRoot);
 						 }
-						 log("JOB:" + v8int);
-						 var kv = v8int.Split('-');
+						 log("JOB:" + jobKey);
+						 var kv = jobKey.Split('-');
 						 // Keys are expected as "x-y-level-mapType", as built by
 						 // createDiskCacheFileKey. Shorter keys are dropped; a non-numeric part
 						 // throws from int.Parse.
@@ -208,11 +208,11 @@ namespace ChizroidM
 						 mapType = int.Parse(kv[3]);
 						 if (m_surface == null)
 							 continue;
-						 bool isRotated = m_surface.isCacheFileReady(v8x, v8y, level, mapType);
+						 bool isCached = m_surface.isCacheFileReady(v8x, v8y, level, mapType);
 						 // Skip tiles already cached on the surface and tiles for a level that is
 						 // no longer current. The one exception is relief tiles at
 						 // V4_LEVEL_RELIEF_LIMIT, which are still fetched at other levels.
-						 if (isRotated || (level != m_levelFileKey && !(mapType == MAPTYPE_RELIEF && level == V4_LEVEL_RELIEF_LIMIT)))
+						 if (isCached || (level != m_levelFileKey && !(mapType == MAPTYPE_RELIEF && level == V4_LEVEL_RELIEF_LIMIT)))
 							 continue;
 						 var client = new Windows.Web.Http.HttpClient();
 						 Windows.Web.Http.Headers.HttpRequestHeaderCollection headers = client.DefaultRequestHeaders;
@@ -229,15 +229,15 @@ namespace ChizroidM
 							 buff = await response.Content.ReadAsBufferAsync();
 							 // An empty body writes nothing, but the redraw callback still runs.
 							 if (buff.Length > 0) {
-								 var file2 = await getDiskCacheFileAsync(v8x, v8y, level, mapType);
+								 var file = await getDiskCacheFileAsync(v8x, v8y, level, mapType);
 								 // Any existing file is deleted first because CreateFileAsync with
 								 // default options fails when the name already exists.
-								 if (file2 != null) {
-									 await file2.DeleteAsync();
-									 log(" deleted:" + file2.Path);
+								 if (file != null) {
+									 await file.DeleteAsync();
+									 log(" deleted:" + file.Path);
 								 }
-								 file2 = await this.createDiskCacheFileAsync(v8x, v8y, level, mapType);
-								 await Windows.Storage.FileIO.WriteBufferAsync(file2, buff);
+								 file = await this.createDiskCacheFileAsync(v8x, v8y, level, mapType);
+								 await Windows.Storage.FileIO.WriteBufferAsync(file, buff);
 							 }
 							 // The callback runs on the thread-pool worker, not the UI thread.
 							 this.m_callback();
@@ -292,7 +292,7 @@ namespace ChizroidM
         public static async void showLicenseDialog()
         {
 			Uri uri = new Uri("http://www.gsi.go.jp/kikakuchousei/kikakuchousei40182.html");
-			bool success = await Windows.System.Launcher.LaunchUriAsync(uri);
+			await Windows.System.Launcher.LaunchUriAsync(uri);
 		}
 
         public static void pixelToDegree(ref int[] rxyE6, double px, double py, int zoom)
@@ -347,13 +347,12 @@ namespace ChizroidM
                 response = await client.GetAsync(uri);
                 response.EnsureSuccessStatusCode();
                 string str = await response.Content.ReadAsStringAsync();
-                string tar = str;
-                log(tar);
+                log(str);
                 // Takes the first run of digits, dots or backslashes after "elevation", with the
                 // minus sign of a place below sea level. A non-numeric value such as an error
                 // marker in the response makes the match fail and reports false.
                 var re = new System.Text.RegularExpressions.Regex(@"elevation.+?(-?[0-9\\\.]+)");
-                var m = re.Match(tar);
+                var m = re.Match(str);
                 if (m.Success)
                 {
                     string s = m.Groups[1].Value;
