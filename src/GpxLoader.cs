@@ -31,14 +31,14 @@ class GpxLoader {
      * GPXファイルを探して読み込み開始
     */
     public async void showDialog(onStartGpxLoading startCallBack, onGpxLoaded finishCallback, double cLat, double cLon) {
-        FileOpenPicker tglPicker = new FileOpenPicker();
-        tglPicker.CommitButtonText = "ファイルを開く";
-        tglPicker.SuggestedStartLocation = PickerLocationId.Desktop;
-        tglPicker.ViewMode = PickerViewMode.List;
-        tglPicker.FileTypeFilter.Add(".gpx");
-        tglPicker.FileTypeFilter.Add(".kml");
-        tglPicker.FileTypeFilter.Add(".kmz");
-        StorageFile selectedFile = await tglPicker.PickSingleFileAsync();
+        FileOpenPicker picker = new FileOpenPicker();
+        picker.CommitButtonText = "ファイルを開く";
+        picker.SuggestedStartLocation = PickerLocationId.Desktop;
+        picker.ViewMode = PickerViewMode.List;
+        picker.FileTypeFilter.Add(".gpx");
+        picker.FileTypeFilter.Add(".kml");
+        picker.FileTypeFilter.Add(".kmz");
+        StorageFile selectedFile = await picker.PickSingleFileAsync();
         if (selectedFile == null) {
             log("canceled");
             return;
@@ -85,7 +85,7 @@ class GpxLoader {
             try {
                 // A GpxFileException from either parser empties both lists, which leads to the
                 // failure dialog below. Other exception types are not caught here.
-                loadedGcList = parseGpxContentsBa(gpxContents, forceSingleSeg, selectedFile.Name);
+                loadedGcList = parseGpxContents(gpxContents, forceSingleSeg, selectedFile.Name);
                 waypointList = parseGpxAsWpt(gpxContents);
             } catch (GpxFileException ex) {
                 log(ex.ToString());
@@ -110,7 +110,7 @@ class GpxLoader {
                     IUICommand result = await m.ShowAsync();
                     // Any answer other than the join button, including closing the dialog, keeps
                     // the tracks split.
-                    if ((String)result.Label == btn1) {
+                    if (result.Label == btn1) {
                         loadedGcList = new List<GpxContents> { unionGpxList(loadedGcList) };
                     }
                     // Each GpxContents here came from a list of at least two points, so points[0]
@@ -216,11 +216,11 @@ class GpxLoader {
                     if (pos >= 0) {
                         gtPos = wptAttr.IndexOf("</desc>", pos);
                         if (gtPos > pos) {
-                            string wpName = wptAttr.substringJ(pos + "<desc>".Length, gtPos);
-                            wpName = wpName.Replace("<![CDATA[", "").Replace("]]>", "");
-                            wpName = parseCdata(wpName);
-                            wpName = wpName.Replace("\t", " ").Replace("\b", "").Trim();
-                            wp.desc = wpName;
+                            string wpDesc = wptAttr.substringJ(pos + "<desc>".Length, gtPos);
+                            wpDesc = wpDesc.Replace("<![CDATA[", "").Replace("]]>", "");
+                            wpDesc = parseCdata(wpDesc);
+                            wpDesc = wpDesc.Replace("\t", " ").Replace("\b", "").Trim();
+                            wp.desc = wpDesc;
                         }
                     }
 
@@ -239,13 +239,13 @@ class GpxLoader {
                     if (pos >= 0) {
                         gtPos = wptAttr.IndexOf("</ele>", pos);
                         if (gtPos > pos) {
-                            string ept = wptAttr.substringJ(pos + "<ele>".Length, gtPos).Trim();
+                            string eleText = wptAttr.substringJ(pos + "<ele>".Length, gtPos).Trim();
                             try {
                                 // Elevation is truncated to whole units, e.g. 123.9 becomes 123.
-                                wp.ele = (int)(double.Parse(ept, CultureInfo.InvariantCulture));
+                                wp.ele = (int)(double.Parse(eleText, CultureInfo.InvariantCulture));
                             }
                             catch (Exception ex) {
-                                throw new GpxFileException("ele=" + ept, ex);
+                                throw new GpxFileException("ele=" + eleText, ex);
                             }
                         }
                     }
@@ -268,8 +268,8 @@ class GpxLoader {
     /**
      * trk/trkptの読み込み
      */
-    private static List<GpxContents> parseGpxContentsBa(string r, bool forceSingleSeg, string fileName) {
-        GpxContents gc = parseGpxHeader2(r, fileName);
+    private static List<GpxContents> parseGpxContents(string r, bool forceSingleSeg, string fileName) {
+        GpxContents gc = parseGpxHeader(r, fileName);
 
         bool multiSegMode = false;
         // GaiaGPSだと</trkseg>がgpxファイルの最初の行TrackManagerで生成したGPXも</trkseg>がrteの0行目に来ていた．
@@ -298,7 +298,7 @@ class GpxLoader {
             }
 
             if (pos >= 0) {
-                TrkPoint p2 = new TrkPoint();
+                TrkPoint trkPoint = new TrkPoint();
                 int gtPos = r.IndexOf(">", pos);
                 if (gtPos > pos) {
                     int trkptEndPos = r.IndexOf("</trkpt>", gtPos + ">".Length);
@@ -327,8 +327,8 @@ class GpxLoader {
                     }
                     if (tLat != null && tLon != null) {
                         try {
-                            p2.ye6 = (int)(double.Parse(tLat, CultureInfo.InvariantCulture) * 1e6);
-                            p2.xe6 = (int)(double.Parse(tLon, CultureInfo.InvariantCulture) * 1e6);
+                            trkPoint.ye6 = (int)(double.Parse(tLat, CultureInfo.InvariantCulture) * 1e6);
+                            trkPoint.xe6 = (int)(double.Parse(tLon, CultureInfo.InvariantCulture) * 1e6);
                         }
                         catch (Exception ex) {
                             throw new GpxFileException("lat=" + tLat + ",lon=" + tLon, ex);
@@ -344,7 +344,7 @@ class GpxLoader {
                             if (tpTime.EndsWith("+0900Z")) {
                                 tpTime = tpTime.Replace("+0900Z", "+09:00");
                             }
-                            p2.time = tpTime;
+                            trkPoint.time = tpTime;
                         }
                     }
 
@@ -354,18 +354,18 @@ class GpxLoader {
                     if (pos >= 0) {
                         gtPos = trkptAttr.IndexOf("</ele>", pos);
                         if (gtPos > pos) {
-                            string ept = trkptAttr.substringJ(pos + "<ele>".Length, gtPos).Trim();
+                            string eleText = trkptAttr.substringJ(pos + "<ele>".Length, gtPos).Trim();
                             try {
-                                p2.ele = (int)(double.Parse(ept, CultureInfo.InvariantCulture));
+                                trkPoint.ele = (int)(double.Parse(eleText, CultureInfo.InvariantCulture));
                             }
                             catch (Exception ex) {
-                                throw new GpxFileException("ele=" + ept, ex);
+                                throw new GpxFileException("ele=" + eleText, ex);
                             }
                         }
                     }
 
                     p = trkptEndPos + "</trkpt>".Length;
-                    plist.Add(p2);
+                    plist.Add(trkPoint);
                 } else {
                     throw new GpxFileException("trkpt not closed");
                 }
@@ -418,7 +418,7 @@ class GpxLoader {
      * trkタグ直前までの要素を取得する。
      * 取得しそびれているかもしれない。
      */
-    private static GpxContents parseGpxHeader2(string r, string defaultName) {
+    private static GpxContents parseGpxHeader(string r, string defaultName) {
         GpxContents gc = new GpxContents();
 
         // creator

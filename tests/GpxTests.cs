@@ -14,7 +14,7 @@ namespace ChizroidM.Tests
         private static List<GpxContents> tracks(string gpx)
         {
             string text = Private.Call<string>(typeof(GpxLoader), "convertRte", gpx);
-            return Private.Call<List<GpxContents>>(typeof(GpxLoader), "parseGpxContentsBa", text, false, "file.gpx");
+            return Private.Call<List<GpxContents>>(typeof(GpxLoader), "parseGpxContents", text, false, "file.gpx");
         }
 
         private static List<Waypoint> waypoints(string gpx)
