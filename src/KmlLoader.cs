@@ -54,7 +54,7 @@ namespace ChizroidM
         /// finishCallback on the UI dispatcher. cLat/cLon are the current position, used only when
         /// the file contains overlays but no tracks or waypoints.
         /// </summary>
-        public static void loadKml(CoreDispatcher m_cd, StorageFile selectedFile, GpxLoader.onGpxLoaded finishCallback, double cLat, double cLon)
+        public static void loadKml(CoreDispatcher cd, StorageFile selectedFile, GpxLoader.onGpxLoaded finishCallback, double cLat, double cLon)
         {
             WorkItemHandler workItemDelegate = async (IAsyncAction workItem) =>
             {
@@ -62,21 +62,20 @@ namespace ChizroidM
                 StorageFolder baseDir = App.localFolder;
 
                 string kmlDir = "kml";
-                IStorageItem i1 = await baseDir.TryGetItemAsync(kmlDir);
-                if (i1 == null)
+                IStorageItem kmlDirItem = await baseDir.TryGetItemAsync(kmlDir);
+                if (kmlDirItem == null)
                 {
                     await baseDir.CreateFolderAsync(kmlDir);
                 }
 
                 // The selected file is always copied to the same name, kml\tmpfile, so each import
                 // overwrites the previous copy.
-                string adopt_file = kmlDir + "\\" + "tmpfile";
-                IStorageItem iitem = await baseDir.TryGetItemAsync(adopt_file);
-                StorageFile file = iitem as StorageFile;
+                string tmpFileName = kmlDir + "\\" + "tmpfile";
+                IStorageItem item = await baseDir.TryGetItemAsync(tmpFileName);
+                StorageFile file = item as StorageFile;
                 if (file == null)
                 {
-                    StorageFile sfile = await baseDir.CreateFileAsync(adopt_file);
-                    file = sfile;
+                    file = await baseDir.CreateFileAsync(tmpFileName);
                 }
 
                 log("copy to:" + file.Path);
@@ -96,12 +95,12 @@ namespace ChizroidM
                     if (kmzBaseDir == null) // en/decode error
                     {
                         await LocalStorage.deleteFileContentsForDisplay(newFileNo);
-                        await m_cd.RunAsync(CoreDispatcherPriority.Normal,
+                        await cd.RunAsync(CoreDispatcherPriority.Normal,
                             async () =>
                             {
                                 var dialog = new MessageDialog("KMZファイルの解凍に失敗しました", "エラー");
                                 dialog.Commands.Add(new UICommand("閉じる"));
-                                var result = await dialog.ShowAsync();
+                                await dialog.ShowAsync();
 
                                 // 検索ウィンドウを終了して戻る
                                 finishCallback(new TrackAndWaypointTsvData(), 0.0, 0.0);
@@ -116,12 +115,12 @@ namespace ChizroidM
                     if (kmlFile == null)
                     {
                         await LocalStorage.deleteFileContentsForDisplay(newFileNo);
-                        await m_cd.RunAsync(CoreDispatcherPriority.Normal,
+                        await cd.RunAsync(CoreDispatcherPriority.Normal,
                             async () =>
                             {
                                 var dialog = new MessageDialog("KMZファイルの中にKMLファイルがありません", "エラー");
                                 dialog.Commands.Add(new UICommand("閉じる"));
-                                var result = await dialog.ShowAsync();
+                                await dialog.ShowAsync();
 
                                 // 検索ウィンドウを終了して戻る
                                 finishCallback(new TrackAndWaypointTsvData(), 0.0, 0.0);
@@ -135,7 +134,7 @@ namespace ChizroidM
                 IBuffer buffer = await FileIO.ReadBufferAsync(file);
                 // The buffer is copied into a byte array so that KmlFile.Load can read it as a
                 // Stream.
-                byte[] data = new byte[(uint)buffer.Length];
+                byte[] data = new byte[buffer.Length];
                 buffer.CopyTo(data);
                 MemoryStream stream = new MemoryStream(data);
                 KmlFile kf = null;
@@ -163,7 +162,7 @@ namespace ChizroidM
                 await file.DeleteAsync();
                 log("delete:" + file.Path);
 
-                await m_cd.RunAsync(CoreDispatcherPriority.Normal,
+                await cd.RunAsync(CoreDispatcherPriority.Normal,
                     async () =>
                     {
                         log("UI Thread.");
@@ -217,7 +216,7 @@ namespace ChizroidM
 
                             var dialog = new MessageDialog("KML/KMZファイルの読み込みに失敗しました", "警告");
                             dialog.Commands.Add(new UICommand("閉じる"));
-                            var result = await dialog.ShowAsync();
+                            await dialog.ShowAsync();
 
                             // 検索ウィンドウを終了して戻る
                             finishCallback(new TrackAndWaypointTsvData(), 0.0, 0.0);
@@ -231,7 +230,7 @@ namespace ChizroidM
                         finishCallback(tsvData, lat, lon);
                     });
             };
-            // Dialogs and the callback run inside m_cd.RunAsync because this work item runs off
+            // Dialogs and the callback run inside cd.RunAsync because this work item runs off
             // the UI thread.
             ThreadPool.RunAsync(workItemDelegate);
         }
@@ -268,8 +267,8 @@ namespace ChizroidM
                 string href = overlay.Icon.Href.ToString();
 
                 log(overlay.Name + ":" + href);
-                IStorageItem iitem = (kmzBaseDir == null) ? null : await kmzBaseDir.TryGetItemAsync(href.Replace('/', '\\'));
-                StorageFile file = iitem as StorageFile;
+                IStorageItem item = (kmzBaseDir == null) ? null : await kmzBaseDir.TryGetItemAsync(href.Replace('/', '\\'));
+                StorageFile file = item as StorageFile;
                 if (file != null)
                 {
                     log("exist:" + file.Path);
