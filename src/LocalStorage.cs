@@ -45,7 +45,7 @@ namespace ChizroidM
             await createFileFolderIfNeed(fileNo);
 
             //軌跡(track)を書き込む
-            long TicksOf1970 = new DateTime(1970, 1, 1).Ticks;
+            long ticksOf1970 = new DateTime(1970, 1, 1).Ticks;
 
             List < TrackTsvData > trackTsvDataList = new List<TrackTsvData>();
             // Records the name, position and a false flag in the settings before any file is
@@ -65,7 +65,7 @@ namespace ChizroidM
                     // is milliseconds since 1970-01-01, for example 1970-01-01 00:00:01 is
                     // 10,000,000 ticks past the epoch, which gives 1000.
                     sb.Append(j + 1).Append("\t").Append(p.xe6).Append("\t").Append(p.ye6).Append("\t").Append(p.ele).Append("\t")
-                        .Append((p.getParsedTime().Ticks - TicksOf1970) / 10000).Append("\n");
+                        .Append((p.getParsedTime().Ticks - ticksOf1970) / 10000).Append("\n");
                 }
                 String pointTsv = sb.ToString();
                 // Track i goes to file track{i+1} and its properties to prop{i+1}, so the first
@@ -207,8 +207,8 @@ namespace ChizroidM
             //Current Local Folder
             StorageFolder localFolder = App.localFolder;
 
-            String fileDirector = BASEDIR_PREFIX + fileNo;
-            String saveFileName = fileDirector + @"\" + FILEPREFIX_POINT + (index + 1);
+            String fileDirectory = BASEDIR_PREFIX + fileNo;
+            String saveFileName = fileDirectory + @"\" + FILEPREFIX_POINT + (index + 1);
 
             // ReplaceExisting overwrites any earlier file with the same number in this slot.
             StorageFile tsvFile = await localFolder.CreateFileAsync(saveFileName, CreationCollisionOption.ReplaceExisting);
@@ -223,8 +223,8 @@ namespace ChizroidM
             //Current Local Folder
             StorageFolder localFolder = App.localFolder;
 
-            String fileDirector = BASEDIR_PREFIX + fileNo;
-            String saveFileName = fileDirector + @"\" + FILEPREFIX_PROP + (index + 1);
+            String fileDirectory = BASEDIR_PREFIX + fileNo;
+            String saveFileName = fileDirectory + @"\" + FILEPREFIX_PROP + (index + 1);
 
             StorageFile propFile = await localFolder.CreateFileAsync(saveFileName, CreationCollisionOption.ReplaceExisting);
             await FileIO.WriteTextAsync(propFile, trackPropTsv);
@@ -238,8 +238,8 @@ namespace ChizroidM
             //Current Local Folder
             StorageFolder localFolder = App.localFolder;
 
-            String fileDirector = BASEDIR_PREFIX + fileNo;
-            String saveFileName = fileDirector + @"\" + FILENAME_WAYPOINT;
+            String fileDirectory = BASEDIR_PREFIX + fileNo;
+            String saveFileName = fileDirectory + @"\" + FILENAME_WAYPOINT;
 
             StorageFile tsvFile = await localFolder.CreateFileAsync(saveFileName, CreationCollisionOption.ReplaceExisting);
             await FileIO.WriteTextAsync(tsvFile, waypointTsv);
@@ -253,8 +253,8 @@ namespace ChizroidM
             //Current Local Folder
             StorageFolder localFolder = App.localFolder;
 
-            String fileDirector = BASEDIR_PREFIX + fileNo;
-            String saveFileName = fileDirector + @"\" + FILENAME_OVERLAY_PROP;
+            String fileDirectory = BASEDIR_PREFIX + fileNo;
+            String saveFileName = fileDirectory + @"\" + FILENAME_OVERLAY_PROP;
 
             StorageFile tsvFile = await localFolder.CreateFileAsync(saveFileName, CreationCollisionOption.ReplaceExisting);
             await FileIO.WriteTextAsync(tsvFile, overlayPropTsv);
@@ -279,8 +279,8 @@ namespace ChizroidM
             //全フォルダスキャン
             for (int i = 1; i <= MAX_BASENUM; i++)
             {
-                String fileDirector = BASEDIR_PREFIX + i;
-                IStorageItem sf = await localFolder.TryGetItemAsync(fileDirector);
+                String fileDirectory = BASEDIR_PREFIX + i;
+                IStorageItem sf = await localFolder.TryGetItemAsync(fileDirectory);
                 if (sf is IStorageFolder)
                 {
                     trackAndWaypointTsvDataList.Add(await loadTrackForDisplay(i));
@@ -302,19 +302,19 @@ namespace ChizroidM
             //Current Local Folder
             StorageFolder localFolder = App.localFolder;
 
-            String fileDirector = BASEDIR_PREFIX + fileNo;
+            String fileDirectory = BASEDIR_PREFIX + fileNo;
             List<TrackTsvData> trackTsvDataList = new List<TrackTsvData>();
             //全トラックファイルスキャン
             for (int i = 0; true; i++)
             {
                 String propTsv = "";
-                String filepathProp = fileDirector + @"\" + FILEPREFIX_PROP + (i + 1);
+                String filepathProp = fileDirectory + @"\" + FILEPREFIX_PROP + (i + 1);
                 IStorageItem si = await localFolder.TryGetItemAsync(filepathProp);
-                IStorageFile ii = si as IStorageFile;
-                if (ii != null)
+                IStorageFile propFile = si as IStorageFile;
+                if (propFile != null)
                 {
-                    propTsv = await FileIO.ReadTextAsync(ii);
-                    log("Loaded:" + ii.Path);
+                    propTsv = await FileIO.ReadTextAsync(propFile);
+                    log("Loaded:" + propFile.Path);
                 }
 
                 // A prop file that exists but is empty also ends the scan, and any higher-numbered
@@ -325,14 +325,14 @@ namespace ChizroidM
                 }
 
                 String pointTsv = "";
-                String filepathTrack = fileDirector + @"\" + FILEPREFIX_POINT + (i + 1);
+                String filepathTrack = fileDirectory + @"\" + FILEPREFIX_POINT + (i + 1);
                 si = await localFolder.TryGetItemAsync(filepathTrack);
-                IStorageFile sii = si as IStorageFile;
+                IStorageFile trackFile = si as IStorageFile;
                 // A missing track file still adds a track, with empty point text.
-                if (sii != null)
+                if (trackFile != null)
                 {
-                    pointTsv = await FileIO.ReadTextAsync(sii);
-                    log("Loaded:" + sii.Path);
+                    pointTsv = await FileIO.ReadTextAsync(trackFile);
+                    log("Loaded:" + trackFile.Path);
                 }
 
                 TrackTsvData trackTsvData = new TrackTsvData();
@@ -343,9 +343,8 @@ namespace ChizroidM
 
             //Waypoint
             String waypointTsv = "";
-            String filepathWaypoint = fileDirector + @"\" + FILENAME_WAYPOINT;
-            IStorageItem si2 = await localFolder.TryGetItemAsync(filepathWaypoint);
-            IStorageFile waypointFile = si2 as IStorageFile;
+            String filepathWaypoint = fileDirectory + @"\" + FILENAME_WAYPOINT;
+            IStorageFile waypointFile = await localFolder.TryGetItemAsync(filepathWaypoint) as IStorageFile;
             if (waypointFile != null)
             {
                 waypointTsv = await FileIO.ReadTextAsync(waypointFile);
@@ -354,9 +353,8 @@ namespace ChizroidM
 
             //Overlay
             String overlayTsv = "";
-            String filepathOverlay = fileDirector + @"\" + FILENAME_OVERLAY_PROP;
-            IStorageItem si3 = await localFolder.TryGetItemAsync(filepathOverlay);
-            IStorageFile overlayFile = si3 as IStorageFile;
+            String filepathOverlay = fileDirectory + @"\" + FILENAME_OVERLAY_PROP;
+            IStorageFile overlayFile = await localFolder.TryGetItemAsync(filepathOverlay) as IStorageFile;
             if (overlayFile != null)
             {
                 overlayTsv = await FileIO.ReadTextAsync(overlayFile);
@@ -365,10 +363,10 @@ namespace ChizroidM
 
             TrackAndWaypointTsvData trackAndWaypointTsvData = new TrackAndWaypointTsvData();
 
-            DrawingFileItem e = DrawingFileItem.LoadItemFromSetting(fileNo);
+            DrawingFileItem item = DrawingFileItem.LoadItemFromSetting(fileNo);
             // A hidden file returns only its number, and its track list, waypoint text and overlay
             // text are left unset.
-            if (e.isHidden)
+            if (item.isHidden)
             {
                 trackAndWaypointTsvData.fileNo = fileNo;
             }
@@ -395,8 +393,8 @@ namespace ChizroidM
             //未使用のフォルダを探す
             for (int i = 1; i <= MAX_BASENUM; i++)
             {
-                String fileDirector = BASEDIR_PREFIX + i;
-                IStorageItem sf = await localFolder.TryGetItemAsync(fileDirector);
+                String fileDirectory = BASEDIR_PREFIX + i;
+                IStorageItem sf = await localFolder.TryGetItemAsync(fileDirectory);
                 if (sf is IStorageFolder)
                     continue;
                 else
@@ -417,13 +415,12 @@ namespace ChizroidM
             //Current Local Folder
             StorageFolder localFolder = App.localFolder;
 
-            String fileDirector = BASEDIR_PREFIX + fileNo;
-            IStorageItem si2 = await localFolder.TryGetItemAsync(fileDirector);
-            IStorageFolder si = si2 as IStorageFolder;
-            if (si != null)
+            String fileDirectory = BASEDIR_PREFIX + fileNo;
+            IStorageFolder folder = await localFolder.TryGetItemAsync(fileDirectory) as IStorageFolder;
+            if (folder != null)
             {
-                await si.DeleteAsync();
-                log("Delete:" + si.Path);
+                await folder.DeleteAsync();
+                log("Delete:" + folder.Path);
                 // Settings are cleared only after the folder is deleted, so if the deletion
                 // throws, the settings remain.
                 DrawingFileItem.SaveToSetting(fileNo, "", 0, 0, false);
