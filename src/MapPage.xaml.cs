@@ -117,11 +117,10 @@ namespace ChizroidM
             // The loader calls this when tiles arrive. The redraw is queued on the UI thread at
             // low priority so it does not starve input.
             this.imageLoader = new CyberJpImageLoader(cvWidth, cvHeight, queueSize, async () => {
-                await this.Image1.Dispatcher.RunAsync(CoreDispatcherPriority.Low, cy);
+                await this.Image1.Dispatcher.RunAsync(CoreDispatcherPriority.Low, onImageLoaded);
             });
             this.imageLoader.setLevel(levelV4);
             this.imageLoader.start();
-            bool dynOk = true;
             int bmpCacheSize = calcOptimalBmpCacheSize();
             log("bmpCacheSize=" + bmpCacheSize);
             this.surface = new SurfaceImage(cvWidth, cvHeight, true, CSCALE_RATIO_MIN_LIMIT, bmpCacheSize);
@@ -130,13 +129,13 @@ namespace ChizroidM
             // Gives the waypoint list the full height minus the close image and its vertical
             // margins.
             this.ListWaypointList.Height = cvHeight - this.ImgWaypointListClose.Height - this.ImgWaypointListClose.Margin.Top - this.ImgWaypointListClose.Margin.Bottom;
-            return dynOk;
+            return true;
         }
 
         private async Task<bool> loadDisplayObject()
         {
             var dskTdList = await LocalStorage.loadAllTrackForDisplay();
-            bool ret = false;
+            bool hasWaypoints = false;
             foreach (var ttData in dskTdList)
             {
                 foreach (var trackTsvData in ttData.trackTsvDataList)
@@ -156,7 +155,7 @@ namespace ChizroidM
                     this.surface.registWaypoints(ttData.waypointTsv);
                     log("finish registWaypoints");
                     await showWaypointList(ttData.waypointTsv);
-                    ret = true;
+                    hasWaypoints = true;
                 }
                 if (ttData.overlayTsv != "")
                 {
@@ -167,7 +166,7 @@ namespace ChizroidM
             }
             // The waypoint list is opened only if at least one file had waypoints. Otherwise it is
             // collapsed, and its show icon appears only if items remain.
-            if (ret == true)
+            if (hasWaypoints)
             {
                 VisibleWaypointList(false);
             }
@@ -477,7 +476,7 @@ namespace ChizroidM
                     // vertical center move. The result is cut to whole pixels.
                     double theta = (float)Math.Atan2(dy, dx);
                     double r = Math.Sqrt(dx * dx + dy * dy);
-                    theta -= 3.1415926535897931 * rotationDegree / 180; //angle of drag corrected by rotation angle
+                    theta -= Math.PI * rotationDegree / 180; //angle of drag corrected by rotation angle
                     dx = (int)(r * Math.Cos(theta));
                     dy = (int)(r * Math.Sin(theta));
                 }
@@ -494,7 +493,7 @@ namespace ChizroidM
           // Rounds to the nearest pixel for non-negative coordinates.
           int wpixCx = (int)(pixCx + 0.5);
             int wpixCy = (int)(pixCy + 0.5);
-            String kotrostr = "";
+            String noImageCacheKeys = "";
 
             this.surface.BeginDraw();
             this.surface.Clear(Windows.UI.Colors.Bisque);
@@ -507,13 +506,13 @@ namespace ChizroidM
                 px = (int)(INT_1E6 * p.Longitude);
                 py = (int)(INT_1E6 * p.Latitude);
             }
-            kotrostr = this.surface.drawScreen(this.cvWidth, this.cvHeight, wpixCx, wpixCy, level, CyberJpImageLoader.MAPTYPE_NORMAL, (int)cscale, doingPinch, px, py, (int)rotationDegree);
+            noImageCacheKeys = this.surface.drawScreen(this.cvWidth, this.cvHeight, wpixCx, wpixCy, level, CyberJpImageLoader.MAPTYPE_NORMAL, (int)cscale, doingPinch, px, py, (int)rotationDegree);
             this.surface.EndDraw();
             // An empty string means the surface has every tile it needs. Otherwise the string is
             // passed to the loader as the tile request.
-            if (kotrostr != "")
+            if (noImageCacheKeys != "")
             {
-                this.imageLoader.putRawDisplayRequest(kotrostr);
+                this.imageLoader.putRawDisplayRequest(noImageCacheKeys);
             }
             m_myloc.UpdateDialog(pixCx, pixCy, levelV4);
         }
@@ -594,10 +593,10 @@ namespace ChizroidM
             // The tile counts are divided by 0.97 because cscale can drop to 0.97× and show more
             // tiles, plus a margin of 2. For 1024×768 this is (4/0.97+2)×(3/0.97+2) ≈ 31, and ×1.3
             // gives 40. The width and height divisions by 256 are integer divisions.
-            int try0 = (int)((cvWidth / TILESIZE / CSCALE_RATIO_MIN_LIMIT + 2) * ((cvHeight / TILESIZE / CSCALE_RATIO_MIN_LIMIT) + 2));
-            int try1 = (int)(try0 * 1.3);
-            log("OPT1=" + try1);
-            return try1;
+            int tileCount = (int)((cvWidth / TILESIZE / CSCALE_RATIO_MIN_LIMIT + 2) * ((cvHeight / TILESIZE / CSCALE_RATIO_MIN_LIMIT) + 2));
+            int cacheSize = (int)(tileCount * 1.3);
+            log("OPT1=" + cacheSize);
+            return cacheSize;
         }
 
         /// <summary>
@@ -695,7 +694,7 @@ namespace ChizroidM
             Debug.Write(mes);
         }
 
-        private void cy()
+        private void onImageLoaded()
         {
             redraw(0, 0);
         }
@@ -708,8 +707,7 @@ namespace ChizroidM
             this.navigationHelper.LoadState += navigationHelper_LoadState;
             this.navigationHelper.SaveState += navigationHelper_SaveState;
 
-            Windows.UI.Core.CoreWindow wi = Windows.UI.Xaml.Window.Current.CoreWindow;
-            wi.KeyDown += doKeydown;
+            Windows.UI.Xaml.Window.Current.CoreWindow.KeyDown += doKeydown;
             _cd = Windows.UI.Xaml.Window.Current.CoreWindow.Dispatcher;
 
             m_scaleBar = new ScaleBar();
@@ -826,18 +824,13 @@ namespace ChizroidM
                 int ty0 = py0 / TILESIZE;
                 int tx1 = px1 / TILESIZE;
                 int ty1 = py1 / TILESIZE;
-                // ここから下のループの座標系の変数はキャッシュからの取得を伴うのでpixelではなく256倍スケールした座標
-                int softX0 = -(px0 % TILESIZE);
-                int softY0 = -(py0 % TILESIZE);
-                int y256 = (int)(softY0 * cscaleRat);
                 for (int ty = ty0; ty <= ty1; ty++)
                 {
-                    int x256 = (int)(softX0 * cscaleRat);
                     for (int tx = tx0; tx <= tx1; tx++)
                     {
                         // ディスク、メモリ両キャッシュ削除
-                        String rrid = CyberJpImageLoader.createDiskCacheFileKey(tx, ty, level, mapType);
-                        this.surface.removeBitmapCache(rrid);
+                        String cacheKey = CyberJpImageLoader.createDiskCacheFileKey(tx, ty, level, mapType);
+                        this.surface.removeBitmapCache(cacheKey);
                         StorageFile file = await this.imageLoader.getDiskCacheFileAsync(tx, ty, level, mapType);
                         if (file != null)
                         {
@@ -845,9 +838,7 @@ namespace ChizroidM
                             log(" deleted:" + file.Path);
                             resetCount++;
                         }
-                        x256 += tileSize;
                     }
-                    y256 += tileSize;
                 }
                 log("Expire thread finish:" + resetCount + " files.");
                 // The map is redrawn on the UI thread once deletion is done, so the removed tiles
@@ -1013,7 +1004,6 @@ namespace ChizroidM
         private void ListFileList_ItemClick(object sender, ItemClickEventArgs e)
         {
             var m = (DrawingFileItem)e.ClickedItem;
-            int fileNo = m.fileNo;
             var lat = m.lat;
             var lon = m.lon;
             this.setMapCenter(lon, lat, true);
@@ -1079,14 +1069,14 @@ namespace ChizroidM
 
             if (text != "")
             {
-                string[] ondt = text.Split('\t');
-                log("fno="+ondt[0]+",name="+ondt[1]+",desc="+ondt[2]);
-                this.m_wpopup.showWaypointPopup(cvWidth, p, int.Parse(ondt[0]), ondt[1], ondt[2], ondt[3],250, 300);
+                string[] fields = text.Split('\t');
+                log("fno="+fields[0]+",name="+fields[1]+",desc="+fields[2]);
+                this.m_wpopup.showWaypointPopup(cvWidth, p, int.Parse(fields[0]), fields[1], fields[2], fields[3],250, 300);
                 if (this.WaypointList.Visibility == Visibility.Visible)
                 {
                     // A waypoint is matched by name and file number, so two waypoints with the
                     // same name in one file resolve to the first.
-                    int cursel = dataBind.WaypointItems.ToList().FindIndex(wp => wp.name.Equals(ondt[1]) && wp.fileNo == int.Parse(ondt[0]));
+                    int cursel = dataBind.WaypointItems.ToList().FindIndex(wp => wp.name.Equals(fields[1]) && wp.fileNo == int.Parse(fields[0]));
                     this.ListWaypointList.ScrollIntoView(this.dataBind.WaypointItems[cursel], ScrollIntoViewAlignment.Leading);
                 }
             }
@@ -1105,7 +1095,7 @@ namespace ChizroidM
             var files = new Dictionary<int, String>();
             int order = 0;
             // Waypoint records are separated by char 8.
-            var spl = waypointTsv.Split((char)8);
+            var spl = waypointTsv.Split('\b');
 
             foreach (var wpTsv in spl)
             {
@@ -1123,8 +1113,8 @@ namespace ChizroidM
             {
                 // Keeps existing items and sorts by file, then by position within the file. order
                 // restarts at 0 on each call, so it only ranks items within one file.
-                var resultSet1 = wpList.OrderBy(wp => wp.fileNo).ThenBy(wp => wp.order).ToList();
-                foreach (var wpItem in resultSet1)
+                var sortedItems = wpList.OrderBy(wp => wp.fileNo).ThenBy(wp => wp.order).ToList();
+                foreach (var wpItem in sortedItems)
                 {
                     this.dataBind.WaypointItems.Add(wpItem);
                 }
@@ -1147,7 +1137,7 @@ namespace ChizroidM
             var lat = m.ye6 / 1e6f;
             var lon = m.xe6 / 1e6f;
             var fno = m.fileNo;
-            var na = m.name;
+            var name = m.name;
             var desc = m.desc;
             var time = m.time;
             this.setMapCenter(lon, lat, true);
@@ -1156,7 +1146,7 @@ namespace ChizroidM
                 p.X = this.cvWidth / 2;
                 p.Y = this.cvHeight / 2;
                 // The popup is placed at the view center, where setMapCenter moves the waypoint.
-                this.m_wpopup.replaceLastWaypointPopup(this.cvWidth, p, fno, na, desc, time);
+                this.m_wpopup.replaceLastWaypointPopup(this.cvWidth, p, fno, name, desc, time);
             }
         }
 
