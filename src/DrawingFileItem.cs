@@ -3,7 +3,7 @@ using Windows.Storage;
 namespace ChizroidM
 {
     /// <summary>
-    /// Settings for one overlay file, stored in LocalSettings under a prefix followed by the file
+    /// Settings for one drawing file, stored in LocalSettings under a prefix followed by the file
     /// number, for example "DrawingFileItem.lat3".
     /// </summary>
     public class DrawingFileItem

@@ -85,7 +85,7 @@ namespace ChizroidM {
                 else if (step < -Math.PI) {
                     step += 2 * Math.PI;
                 }
-                double deg = (double)(DEGREE_PER_RAD * step);
+                double deg = DEGREE_PER_RAD * step;
                 pinchStartAngleRad = pinchAngleRad;
                 return deg;
             }
